@@ -176,8 +176,8 @@ namespace getSession
             {
             if(rawSocket!=null)
                 {
-                // Shutdown is called before Close so that both directions are stopped first.
-                rawSocket.Shutdown(SocketShutdown.Both);
+                // Close alone stops both directions of this connectionless socket and ends the
+                // pending receive.
                 rawSocket.Close();
                 }
             }
@@ -283,10 +283,9 @@ namespace getSession
                     srcport =  *((short*)&p[ev.HeaderLength]); // ソースポート
                     dstport =  *((short*)&p[ev.HeaderLength + 2]); // ディストネーションポート
                     // Raw bytes arrive in network (big-endian) order. NetworkToHostOrder swaps
-                    // them back, but the value is a signed short, so a port above 32767 is printed
-                    // as a negative number.
-                    ev.SourcePort = IPAddress.NetworkToHostOrder(srcport).ToString();
-                    ev.DestinationPort = IPAddress.NetworkToHostOrder(dstport).ToString();
+                    // them back, and the result is read as ushort so that a port is 0 to 65535.
+                    ev.SourcePort = ((ushort)IPAddress.NetworkToHostOrder(srcport)).ToString();
+                    ev.DestinationPort = ((ushort)IPAddress.NetworkToHostOrder(dstport)).ToString();
                     }
                 //全データサイズ
                 ev.PacketLength = (uint)len;
