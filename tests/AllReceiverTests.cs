@@ -72,11 +72,11 @@ namespace getSession.Tests
             WaitFor(p => p.Protocol == "ICMP" && p.SourcePort == "771",() => SendUdp("x"));
             TcpListener listener = new TcpListener(IPAddress.Loopback,0);
             listener.Start();
-            string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             using(TcpClient client = new TcpClient())
                 {
-                PacketReceivedEventArgs e = WaitFor(p => p.DestinationPort == port,
-                    () => client.Connect(IPAddress.Loopback,int.Parse(port)));
+                PacketReceivedEventArgs e = WaitFor(p => p.DestinationPort == port.ToString(),
+                    () => client.Connect(IPAddress.Loopback,port));
                 Assert.Equal("TCP",e.Protocol);
                 }
             listener.Stop();
