@@ -51,7 +51,7 @@ namespace getSession
             dstPort=null;
             srcPort=null;
             dstAddress=null;
-            srcPort=null;
+            srcAddress=null;
             ipVersion=null;
             totalPacketLen = 0;
             MessageLength = 0;
