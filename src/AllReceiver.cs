@@ -218,17 +218,15 @@ namespace getSession
             // receiving packet
         unsafe private void Receive(byte[] buf ,int len)
             {
-            uint version = 0;
             short srcport=0;
             short dstport=0;
             
-            IPAddress ipAddr;
                 //creating struct from received packet.
             PacketReceivedEventArgs ev = new PacketReceivedEventArgs();
             fixed(byte* p = buf)
                 {
                 IPHeader* ipHeader = (IPHeader*)p;
-                Console.WriteLine((int)ipHeader->VersionAndLength);
+                Console.WriteLine(ipHeader->VersionAndLength);
                 // The low nibble of byte 0 counts 32-bit words, so it is shifted left by 2 to get
                 // bytes; e.g. 0x45 gives 5 words, 20 bytes. The range is 20 to 60.
                 ev.HeaderLength = (ipHeader->VersionAndLength & 0x0fu) << 2;
@@ -265,14 +263,11 @@ namespace getSession
                         break;
                     }
                 // IPヘッダの先頭4ビットはIPのバージョン
-                version = (uint)(ipHeader->VersionAndLength & 0xf0) >> 4;
-                ev.IPVersion = version.ToString();
+                ev.IPVersion = ((ipHeader->VersionAndLength & 0xf0) >> 4).ToString();
                 // The address field is read as a raw uint in network byte order, and
                 // IPAddress(long) takes that layout as-is, so no byte swap is needed here.
-                ipAddr = new IPAddress(ipHeader->SourceAddress);
-                ev.SourceAddress= ipAddr.ToString();
-                ipAddr = new IPAddress(ipHeader->DestinationAddress);
-                ev.DestinationAddress= ipAddr.ToString();
+                ev.SourceAddress= new IPAddress(ipHeader->SourceAddress).ToString();
+                ev.DestinationAddress= new IPAddress(ipHeader->DestinationAddress).ToString();
                 // TCP, UDPの場合
                 if(ev.HeaderLength + 4 <= (uint)len)
                     {
