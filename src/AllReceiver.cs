@@ -206,6 +206,12 @@ namespace getSession
                 Console.WriteLine(e.StackTrace);
                 return;
                 }
+            catch(SocketException e)
+                {
+                // A failed receive loses only that packet; capture goes on below.
+                Console.WriteLine(e.Message);
+                Console.WriteLine(e.StackTrace);
+                }
             // Each callback starts the next receive, so capture keeps going as a chain of single
             // receives. Setting KeepRunning to false makes the next completion close the socket
             // instead.
